@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using log4net;
+using GalleVan.ImagesService.App_Start;
+
+namespace GalleVan.ImagesService.Services.Cache
+{
+    public class OutboundRequestsController : IDisposable
+    {
+        private static readonly ILog Log = IoC.Get<ILog>();
+        public static readonly ConcurrentDictionary<string, AutoResetEvent> OngoingRequests =
+                    new ConcurrentDictionary<string, AutoResetEvent>();
+        private const int Threshold = 10;
+        private const int StuckingSecondsBeforeRequestingTheSameUrl = 50;
+        private readonly string nextLevelBody;
+        private readonly string nextLevelUrl;
+
+        public OutboundRequestsController(Dictionary<string, object> dict)
+        {
+            this.nextLevelBody = (dict["NextLevelBody"] ?? string.Empty).ToString();
+            this.nextLevelUrl = (dict["NextLevelUrl"] ?? string.Empty).ToString();
+        }
+
+        private bool IsRequestControlled
+        {
+            get
+            {
+                return this.nextLevelBody == string.Empty ||
+                        this.nextLevelBody.Trim() == "{}";
+            }
+        }
+
+        // if it's being request, go sleep a while (in any case, blocking a thread is better than sending a request)
+        // otherwise go request
+        public void Check()
+        {
+            if (!this.IsRequestControlled)
+                return;
+
+            AutoResetEvent outAre;
+            if (OngoingRequests.TryGetValue(nextLevelUrl, out outAre))
+            {
+                outAre.WaitOne(TimeSpan.FromSeconds(StuckingSecondsBeforeRequestingTheSameUrl));
+            }
+            else if (OngoingRequests.Count >= Threshold)
+            {
+                OngoingRequests.First().Value.WaitOne();
+            }
+        }
+
+        public void Request()
+        {
+            if (!this.IsRequestControlled)
+                return;
+
+             OngoingRequests.TryAdd(nextLevelUrl, new AutoResetEvent(false));
+        }
+
+        public void Dispose()
+        {
+            ReleaseControl();
+        }
+
+        private void ReleaseControl()
+        {
+            if (!this.IsRequestControlled)
+                return;
+
+            AutoResetEvent are;
+            if (OngoingRequests.TryRemove(nextLevelUrl, out are))
+            {
+                are.Set();
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using GalleVan.ImagesService.Models;
+namespace GalleVan.ImagesService.Services
+{
+    public interface IImagesServiceInfoProvider
+    {
+        ImagesServiceInfo GenerateInfo();
+    }
+}
