@@ -5,7 +5,8 @@ namespace GalleVan.ImagesService
     using log4net;
     using log4net.Config;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
+    using Unity.Lifetime;
     using Microsoft.Practices.Unity.Configuration;
 
     using GalleVan.ImagesService.Services;

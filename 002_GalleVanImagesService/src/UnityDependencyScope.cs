@@ -5,7 +5,7 @@ namespace GalleVan.ImagesService
     using System.Web.Http.Controllers;
     using System.Web.Http.Dependencies;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     public class UnityDependencyScope : IDependencyScope
     {

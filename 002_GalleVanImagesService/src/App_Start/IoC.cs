@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace GalleVan.ImagesService.App_Start
 {

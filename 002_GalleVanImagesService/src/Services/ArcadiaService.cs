@@ -74,6 +74,14 @@ namespace GalleVan.ImagesService.Services
             return property as string;
         }
 
+        /// <summary>
+        /// Not supported: the Arcadia caches are in memory and hold no paths.
+        /// </summary>
+        public Task<string> GetImageInternal(string body)
+        {
+            throw new NotSupportedException();
+        }
+
         public void Dispose()
         {
             // Do nothing.

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using GalleVan.ImagesService.App_Start;
 using GalleVan.ImagesService.Exceptions;
 using GalleVan.ImagesService.Models;
-using GalleVan.ImagesService.Log;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
