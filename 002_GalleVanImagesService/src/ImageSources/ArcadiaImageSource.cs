@@ -19,10 +19,8 @@ namespace GalleVan.ImagesService.ImageSources
 		/// </summary>
 		public int ProcessImage(string input, NameValueCollection parameters, string output)
 		{
-			using (ManagedArcadiaWrapper arcadiaWrapper = new ManagedArcadiaWrapper())
+			return Open(input, (arcadiaWrapper, image) =>
 			{
-				arcadiaWrapper.Prepare();
-				ManagedImageData image = arcadiaWrapper.OpenImage(input);
 				if (image == null)
 				{
 					return -1;
@@ -33,7 +31,7 @@ namespace GalleVan.ImagesService.ImageSources
 				}
 				arcadiaWrapper.SaveImage(image, output);
 				return 0;
-			}
+			});
 		}
 
 		public string GetImageMetaData(string path)
