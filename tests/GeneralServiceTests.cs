@@ -1,12 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using GalleVan.ImagesService.App_Start;
 using GalleVan.ImagesService.Services;
+using GalleVan.ImagesService.Services.Cache;
 using Xunit;
 
 namespace GalleVan.ImagesService.Tests
@@ -26,6 +29,20 @@ namespace GalleVan.ImagesService.Tests
             // Without the source, only the cache can answer.
             File.Delete(source);
             Assert.Equal(new Size(100, 50), Service.Post("api/image?serviceName=General", body).Image().Size);
+        }
+
+        [Fact]
+        public void RequestsWaitingAtTheThresholdAreAllReleased()
+        {
+            Func<string, OutboundRequestsController> controller = url => new OutboundRequestsController(
+                new Dictionary<string, object> { { "NextLevelUrl", $"http://127.0.0.1:{Service.Port}/{url}" }, { "NextLevelBody", "" } });
+            var ongoing = Enumerable.Range(0, 10).Select(i => controller("ongoing" + i)).ToList();
+            ongoing.ForEach(request => request.Request());
+
+            var waiting = Enumerable.Range(0, 2).Select(i => Task.Run(() => controller("waiting" + i).Check())).ToArray();
+            Thread.Sleep(500);
+            ongoing.ForEach(request => request.Dispose());
+            Assert.True(Task.WaitAll(waiting, TimeSpan.FromSeconds(10)));
         }
 
         [Fact]

@@ -12,8 +12,8 @@ namespace GalleVan.ImagesService.Services.Cache
     public class OutboundRequestsController : IDisposable
     {
         private static readonly ILog Log = IoC.Get<ILog>();
-        public static readonly ConcurrentDictionary<string, AutoResetEvent> OngoingRequests =
-                    new ConcurrentDictionary<string, AutoResetEvent>();
+        public static readonly ConcurrentDictionary<string, ManualResetEvent> OngoingRequests =
+                    new ConcurrentDictionary<string, ManualResetEvent>();
         private const int Threshold = 10;
         private const int StuckingSecondsBeforeRequestingTheSameUrl = 50;
         private readonly string nextLevelBody;
@@ -41,14 +41,14 @@ namespace GalleVan.ImagesService.Services.Cache
             if (!this.IsRequestControlled)
                 return;
 
-            AutoResetEvent outAre;
+            ManualResetEvent outAre;
             if (OngoingRequests.TryGetValue(nextLevelUrl, out outAre))
             {
                 outAre.WaitOne(TimeSpan.FromSeconds(StuckingSecondsBeforeRequestingTheSameUrl));
             }
             else if (OngoingRequests.Count >= Threshold)
             {
-                OngoingRequests.First().Value.WaitOne();
+                OngoingRequests.FirstOrDefault().Value?.WaitOne();
             }
         }
 
@@ -57,7 +57,7 @@ namespace GalleVan.ImagesService.Services.Cache
             if (!this.IsRequestControlled)
                 return;
 
-             OngoingRequests.TryAdd(nextLevelUrl, new AutoResetEvent(false));
+             OngoingRequests.TryAdd(nextLevelUrl, new ManualResetEvent(false));
         }
 
         public void Dispose()
@@ -70,7 +70,7 @@ namespace GalleVan.ImagesService.Services.Cache
             if (!this.IsRequestControlled)
                 return;
 
-            AutoResetEvent are;
+            ManualResetEvent are;
             if (OngoingRequests.TryRemove(nextLevelUrl, out are))
             {
                 are.Set();
