@@ -64,6 +64,7 @@ namespace GalleVan.ImagesService.Controllers
                 logger.Error(ex);
                 // A stream whose type cannot be found becomes a bad request, and the real cause is
                 // logged just above.
+                result.Dispose();
                 throw new BadRequestException("Error parsing image stream returned");
             }
 

@@ -106,7 +106,7 @@ namespace GalleVan.ImagesService.Services
             dict = new Dictionary<string, object>(dict, StringComparer.CurrentCultureIgnoreCase);
             Validate(dict);
             Dictionary<string, object> bodyDict = JsonConvert.DeserializeObject<Dictionary<string, object>>(dict["NextLevelBody"].ToString());
-            bodyDict = new Dictionary<string, object>(bodyDict, StringComparer.CurrentCultureIgnoreCase);
+            bodyDict = new Dictionary<string, object>(bodyDict ?? new Dictionary<string, object>(), StringComparer.CurrentCultureIgnoreCase);
             if (!bodyDict.ContainsKey("Token"))
             {
                 throw new BadRequestException("Token are mandatory for Columbus to validate!");

@@ -126,7 +126,7 @@ namespace GalleVan.ImagesService.Services
 
             //expecting images to get saved with their names
             string outputImagePath = ImagesService.LocalCacheFolder + "\\"
-                                     + ((ImageName.Length >= 100) ? ImageName.Substring(100)+Guid.NewGuid() : ImageName) + Extention;
+                                     + ((ImageName.Length >= 100) ? ImageName.Substring(0, 100)+Guid.NewGuid() : ImageName) + Extention;
 
             ImageServiceUtilities.RenameFile(inputImagePath, outputImagePath);
 
