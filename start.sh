@@ -10,7 +10,7 @@ COLUMBUS_PORT="${COLUMBUS_PORT:-8081}"
 COLUMBUS_USER="${COLUMBUS_USER:-admin}"
 COLUMBUS_PASSWORD="${COLUMBUS_PASSWORD:-columbus}"
 COLUMBUS_FOLDER="${COLUMBUS_FOLDER:-$ROOT/images}"
-SITE="$ROOT/002_GalleVanImagesService/src"
+SITE="$ROOT/GalleVan.ImagesService"
 RUN="$(mktemp -d)"
 
 dotnet build "$ROOT/GalleVan.slnx" -nologo -v q
