@@ -41,7 +41,7 @@ namespace GalleVan.ImagesService.Controllers
         {
             logger.Debug($"Get called with {serviceName}, action {action}");
 
-            var imagesService = this.GetServiceByName(serviceName);
+            var authenticationService = this.GetServiceByName(serviceName);
             var input = await this.Request.Content.ReadAsStringAsync();
 
             HttpResponseMessage result = null;
@@ -52,10 +52,10 @@ namespace GalleVan.ImagesService.Controllers
             switch (action)
             {
                 case "gettoken":
-                    result = await imagesService.GetToken(input);
+                    result = await authenticationService.GetToken(input);
                     break;
                 case "validatetoken":
-                    result = await imagesService.ValidateToken(input);
+                    result = await authenticationService.ValidateToken(input);
                     break;
                 default:
                     throw new BadRequestException($"unsupported action: {action}");

@@ -19,11 +19,11 @@ namespace GalleVan.ImagesService.Controllers
     [RoutePrefix("api")]
     public class ImagesController : ApiController
     {
+        private readonly ILog logger = null;
         /// <summary>
         /// Null when the resolver is not a UnityDependencyResolver; the lookup and Dispose then
         /// throw.
         /// </summary>
-        private readonly ILog logger = null;
         private readonly Dictionary<string, IImagesService> services = null;
 
         public ImagesController(ILog logger)
@@ -83,10 +83,10 @@ namespace GalleVan.ImagesService.Controllers
             var result = await imagesService.GetMetadata(input);
             // The backend's raw metadata is parsed into a dictionary so the JSON formatter can
             // serialize it.
-            var dictinary = ImageServiceUtilities.ParseImageMetaData(result);
+            var dictionary = ImageServiceUtilities.ParseImageMetaData(result);
 
             var message = new HttpResponseMessage();
-            message.Content = new ObjectContent<Dictionary<string, object>>(dictinary, this.Configuration.Formatters.JsonFormatter);
+            message.Content = new ObjectContent<Dictionary<string, object>>(dictionary, this.Configuration.Formatters.JsonFormatter);
             message.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
             return message;

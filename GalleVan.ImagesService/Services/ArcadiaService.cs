@@ -108,7 +108,7 @@ namespace GalleVan.ImagesService.Services
 
         #region GetImage
 
-        private string GetInputFileFormat(Dictionary<string, object> dict)
+        private string GetOutputFileFormat(Dictionary<string, object> dict)
         {
             object format = null;
             string outputFormat = (dict.TryGetValue("Format", out format)) ? format.ToString() : "jpg";
@@ -130,7 +130,7 @@ namespace GalleVan.ImagesService.Services
                 nvc.Add(pair.Key.ToLowerInvariant(), pair.Value.ToString());
             }
 
-            string outputFormat = GetInputFileFormat(dict);
+            string outputFormat = GetOutputFileFormat(dict);
             string outputImagePath = ImagesService.LocalCacheFolder + @"\" + Guid.NewGuid() + "." + outputFormat;
 
             try

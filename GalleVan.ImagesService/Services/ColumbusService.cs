@@ -72,16 +72,16 @@ namespace GalleVan.ImagesService.Services
             string pwd = dict["Password"] as string;
 
             HttpResponseMessage response = await RequestAuthTokenFromColumbus(nextLevelUrl, CreateColumbusAuthRequestBody(uid, pwd));
-            string s = response.Content.ReadAsStringAsync().Result;
+            string responseText = response.Content.ReadAsStringAsync().Result;
             string returnToken;
             if (response.IsSuccessStatusCode)
             {
-                Dictionary<string, object> conveted = JsonConvert.DeserializeObject<Dictionary<string, object>>(s);
-                returnToken = conveted["token"] as string;
+                Dictionary<string, object> converted = JsonConvert.DeserializeObject<Dictionary<string, object>>(responseText);
+                returnToken = converted["token"] as string;
             }
             else
             {
-                returnToken = s;
+                returnToken = responseText;
             }
             HttpResponseMessage result = new HttpResponseMessage();
             result.Content = new StringContent(returnToken, Encoding.UTF8, "text/plain");
@@ -155,16 +155,16 @@ namespace GalleVan.ImagesService.Services
 
         private async Task<HttpResponseMessage> RequestAuthTokenFromColumbus(string uri, string body)
         {
-            var client = new Uri(uri);
-            var path = new Uri(client, AuthPath);
-            using (var authoClient = new HttpClient())
+            var baseUri = new Uri(uri);
+            var path = new Uri(baseUri, AuthPath);
+            using (var authClient = new HttpClient())
             {
                 //Set 30 seconds TimeOut
-                authoClient.Timeout = TimeSpan.FromSeconds(30);
+                authClient.Timeout = TimeSpan.FromSeconds(30);
                 {
                     var content = new StringContent(body);
                     content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse("application/json");
-                    var response = await authoClient.PostAsync(path, content);
+                    var response = await authClient.PostAsync(path, content);
                     return response;
                 }
             }

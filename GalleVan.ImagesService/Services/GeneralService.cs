@@ -118,15 +118,15 @@ namespace GalleVan.ImagesService.Services
 
             var nextLevelUrl = (dict["NextLevelUrl"] ?? string.Empty).ToString();
 
-            Uri myUri = new Uri(nextLevelUrl);
+            Uri nextLevelUri = new Uri(nextLevelUrl);
 
             //following code is just to get the name of the remote image.
-            string ImageName = ImageServiceUtilities.GenerateUniqueFileName(myUri.ToString());
-            string Extention = inputImagePath.Substring(inputImagePath.LastIndexOf('.'));
+            string imageName = ImageServiceUtilities.GenerateUniqueFileName(nextLevelUri.ToString());
+            string extension = inputImagePath.Substring(inputImagePath.LastIndexOf('.'));
 
             //expecting images to get saved with their names
             string outputImagePath = ImagesService.LocalCacheFolder + "\\"
-                                     + ((ImageName.Length >= 100) ? ImageName.Substring(0, 100)+Guid.NewGuid() : ImageName) + Extention;
+                                     + ((imageName.Length >= 100) ? imageName.Substring(0, 100)+Guid.NewGuid() : imageName) + extension;
 
             ImageServiceUtilities.RenameFile(inputImagePath, outputImagePath);
 

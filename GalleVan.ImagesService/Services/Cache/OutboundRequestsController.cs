@@ -15,7 +15,7 @@ namespace GalleVan.ImagesService.Services.Cache
         public static readonly ConcurrentDictionary<string, ManualResetEvent> OngoingRequests =
                     new ConcurrentDictionary<string, ManualResetEvent>();
         private const int Threshold = 10;
-        private const int StuckingSecondsBeforeRequestingTheSameUrl = 50;
+        private const int SecondsToWaitBeforeRequestingTheSameUrl = 50;
         private readonly string nextLevelBody;
         private readonly string nextLevelUrl;
 
@@ -41,10 +41,10 @@ namespace GalleVan.ImagesService.Services.Cache
             if (!this.IsRequestControlled)
                 return;
 
-            ManualResetEvent outAre;
-            if (OngoingRequests.TryGetValue(nextLevelUrl, out outAre))
+            ManualResetEvent ongoingRequest;
+            if (OngoingRequests.TryGetValue(nextLevelUrl, out ongoingRequest))
             {
-                outAre.WaitOne(TimeSpan.FromSeconds(StuckingSecondsBeforeRequestingTheSameUrl));
+                ongoingRequest.WaitOne(TimeSpan.FromSeconds(SecondsToWaitBeforeRequestingTheSameUrl));
             }
             else if (OngoingRequests.Count >= Threshold)
             {
@@ -70,10 +70,10 @@ namespace GalleVan.ImagesService.Services.Cache
             if (!this.IsRequestControlled)
                 return;
 
-            ManualResetEvent are;
-            if (OngoingRequests.TryRemove(nextLevelUrl, out are))
+            ManualResetEvent ongoingRequest;
+            if (OngoingRequests.TryRemove(nextLevelUrl, out ongoingRequest))
             {
-                are.Set();
+                ongoingRequest.Set();
             }
         }
     }
