@@ -7,20 +7,20 @@ public class ManagedImageSetting
    /// <summary>
    /// Proportional scaling is off with this constructor.
    /// </summary>
-   public ManagedImageSetting(float b, float w, float g, int c) {
-      Black = b;
-      White = w;
-      Gamma = g;
-      Channel = c;
+   public ManagedImageSetting(float black, float white, float gamma, int channel) {
+      Black = black;
+      White = white;
+      Gamma = gamma;
+      Channel = channel;
       Proportional = false;
    }
-   public ManagedImageSetting(float b, float w, float g, int c,
-                              [MarshalAs(UnmanagedType.U1)] bool p) {
-      Black = b;
-      White = w;
-      Gamma = g;
-      Channel = c;
-      Proportional = p;
+   public ManagedImageSetting(float black, float white, float gamma, int channel,
+                              [MarshalAs(UnmanagedType.U1)] bool proportional) {
+      Black = black;
+      White = white;
+      Gamma = gamma;
+      Channel = channel;
+      Proportional = proportional;
    }
    public float Black;
    public float White;
@@ -71,9 +71,9 @@ public partial class ManagedArcadiaWrapper : IDisposable
    }
 
 #region IDisposable Members
-   protected unsafe virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
+   protected unsafe virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
    {
-      if (b) 
+      if (disposing) 
       {
          ShowDestruction();
       }

@@ -76,11 +76,11 @@ namespace GalleVan.ImagesService.Services
             {
                 var res = dict["newSize"].ToString();
                 var arr = res.Split(',');
-                var wid = 0;
-                var hei = 0;
-                if (arr.Length == 2 && int.TryParse(arr[0], out wid) && int.TryParse(arr[1], out hei))
+                var width = 0;
+                var height = 0;
+                if (arr.Length == 2 && int.TryParse(arr[0], out width) && int.TryParse(arr[1], out height))
                 {
-                    newSize = new System.Drawing.Size(wid, hei);
+                    newSize = new Size(width, height);
                 }
             }
 

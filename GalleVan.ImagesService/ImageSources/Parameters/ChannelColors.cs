@@ -16,7 +16,7 @@ namespace GalleVan.ImagesService.ImageSources.Parameters
 			JArray jArray = new JArray();
 			if (text != null)
 			{
-				jArray = (JsonConvert.DeserializeObject(text) as JArray);
+				jArray = JsonConvert.DeserializeObject(text) as JArray;
 			}
 			int i = 0;
 			while (jArray != null && i < jArray.Count)
@@ -26,8 +26,8 @@ namespace GalleVan.ImagesService.ImageSources.Parameters
 				byte red = (byte)color.R;
 				byte green = (byte)color.G;
 				byte blue = (byte)color.B;
-				uint arg = ARGBToLong(alpha, red, green, blue);
-				arcadiaWrapper.SetChannelColor(image, arg, (int)color.ChannelIndex);
+				uint argb = ARGBToLong(alpha, red, green, blue);
+				arcadiaWrapper.SetChannelColor(image, argb, (int)color.ChannelIndex);
 				i++;
 			}
 		}

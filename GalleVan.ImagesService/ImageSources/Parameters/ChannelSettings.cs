@@ -18,7 +18,7 @@ namespace GalleVan.ImagesService.ImageSources.Parameters
 			JArray jArray = new JArray();
 			if (text != null)
 			{
-				jArray = (JsonConvert.DeserializeObject(text) as JArray);
+				jArray = JsonConvert.DeserializeObject(text) as JArray;
 			}
 			if (jArray != null)
 			{
@@ -42,26 +42,26 @@ namespace GalleVan.ImagesService.ImageSources.Parameters
 					// them is applied.
 					try
 					{
-						int channelIndex2 = (int)setting.ChannelIndex;
+						int channelIndex = (int)setting.ChannelIndex;
 						bool isContrastPercentage = (bool)setting.IsContrastPercentage;
 						float black = (float)setting.Black;
 						float white = (float)setting.White;
 						float gamma = (float)setting.Gamma;
-						arcadiaWrapper.SetImageSetting(image, new ManagedImageSetting(black, white, gamma, channelIndex2, isContrastPercentage));
+						arcadiaWrapper.SetImageSetting(image, new ManagedImageSetting(black, white, gamma, channelIndex, isContrastPercentage));
 					}
-					catch (Exception exception2)
+					catch (Exception exception)
 					{
-						LogManager.GetLogger(typeof(ChannelSettings)).Error("error parsing B/W", exception2);
+						LogManager.GetLogger(typeof(ChannelSettings)).Error("error parsing B/W", exception);
 					}
 					try
 					{
-						int channelIndex3 = (int)setting.ChannelIndex;
+						int channelIndex = (int)setting.ChannelIndex;
 						bool autoContrast = (bool)setting.AutoContrast;
-						arcadiaWrapper.SetAutoContrast(image, channelIndex3, autoContrast);
+						arcadiaWrapper.SetAutoContrast(image, channelIndex, autoContrast);
 					}
-					catch (Exception exception3)
+					catch (Exception exception)
 					{
-						LogManager.GetLogger(typeof(ChannelSettings)).Error("error parsing autoContrast", exception3);
+						LogManager.GetLogger(typeof(ChannelSettings)).Error("error parsing autoContrast", exception);
 					}
 				}
 			}

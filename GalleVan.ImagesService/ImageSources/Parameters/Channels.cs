@@ -11,16 +11,16 @@ namespace GalleVan.ImagesService.ImageSources.Parameters
 	{
 		public void Parse(ManagedArcadiaWrapper arcadiaWrapper, ManagedImageData image, NameValueCollection parameters)
 		{
-			string a = parameters["channels"];
-			int[] array = new int[0];
-			if (a != null && a.ToLowerInvariant() != "all")
+			string text = parameters["channels"];
+			int[] channelIndexes = new int[0];
+			if (text != null && text.ToLowerInvariant() != "all")
 			{
 				// Any non-integer entry, such as "1,,2" or "1,a", fails the whole list, which is
 				// logged and not applied.
 				try
 				{
-					array = a.Split(new char[] { ',' }).Select(int.Parse).ToArray<int>();
-					arcadiaWrapper.UpdateAllChannelStatus(image, array);
+					channelIndexes = text.Split(',').Select(int.Parse).ToArray();
+					arcadiaWrapper.UpdateAllChannelStatus(image, channelIndexes);
 				}
 				catch (Exception exception)
 				{
