@@ -27,7 +27,7 @@ public class ManagedImageSetting
    public float Gamma;
    public int Channel;
    public bool Proportional;
-};
+}
 
 public class ManagedImageData
 {
@@ -37,7 +37,7 @@ public class ManagedImageData
    }
    public uint SampleID;
    public long SessionID;
-};
+}
 
 public partial class ManagedArcadiaWrapper : IDisposable
 {
@@ -55,9 +55,8 @@ public partial class ManagedArcadiaWrapper : IDisposable
    unsafe public bool Destroy() {
       // Native teardown runs before the delete, while the pointer is still valid.
       bool ret = destroyManagedArcadiaWrapper(m_arcadiaWrapper);
-      ArcadiaWrapper* ptr = m_arcadiaWrapper;
-      if (ptr != null)
-         delete(ptr);
+      if (m_arcadiaWrapper != null)
+         delete(m_arcadiaWrapper);
       // Clearing the field lets later Dispose calls skip Destroy, so the native object is deleted
       // at most once.
       m_arcadiaWrapper = null;
@@ -66,8 +65,7 @@ public partial class ManagedArcadiaWrapper : IDisposable
 
    [return: MarshalAs(UnmanagedType.U1)]
    unsafe public bool Prepare() {
-      bool ret = prepareManagedArcadiaWrapper(m_arcadiaWrapper);
-      return ret;
+      return prepareManagedArcadiaWrapper(m_arcadiaWrapper);
    }
 
 #region IDisposable Members

@@ -110,7 +110,7 @@ namespace GalleVan.ImagesService.Controllers
 
         [Route("ping")]
         [HttpGet]
-        public System.Net.Http.HttpResponseMessage Ping()
+        public HttpResponseMessage Ping()
         {
             // Fixed reply that touches no backend, so it shows only that the web host is up.
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("Bomb") };

@@ -216,8 +216,7 @@ namespace GalleVan.ImagesService.Services
         {
             VerifyInputImageSupport(inputImagePath);
 
-            string metadata = new ArcadiaImageSource().GetImageMetaData(inputImagePath);
-            return metadata;
+            return new ArcadiaImageSource().GetImageMetaData(inputImagePath);
         }
         #endregion //GetMetadata
 

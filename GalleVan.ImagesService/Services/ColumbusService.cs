@@ -149,8 +149,7 @@ namespace GalleVan.ImagesService.Services
         /// </summary>
         public async Task<string> GetImageInternal(string body)
         {
-            string result = await IoC.Get<GeneralService>().GetImageInternal(body);
-            return result;
+            return await IoC.Get<GeneralService>().GetImageInternal(body);
         }
 
         private async Task<HttpResponseMessage> RequestAuthTokenFromColumbus(string uri, string body)

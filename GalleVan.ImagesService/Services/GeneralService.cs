@@ -31,8 +31,7 @@ namespace GalleVan.ImagesService.Services
 
             var executor = new NextLevelExecutor(fs);
             var obj = await executor.Execute(body, GetImageCore, false).ConfigureAwait(false);
-            var st = obj as Stream;
-            return st;
+            return obj as Stream;
         }
 
         public Task<string> GetMetadata(string body)
@@ -65,8 +64,7 @@ namespace GalleVan.ImagesService.Services
 
             var executor = new NextLevelExecutor(fs);
             var obj = await executor.Execute(body, this.GetImageCore, true).ConfigureAwait(false);
-            var st = obj as string;
-            return st;
+            return obj as string;
         }
 
         private object GetImageCore(Dictionary<string,object> dict, String inputImagePath)
